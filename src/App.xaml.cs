@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RenraLio;
+
+public partial class App : Application
+{
+}

@@ -9,11 +9,11 @@ using RenraLio.Services;
 namespace RenraLio.Pages;
 public partial class BrowserPage : Page
 {
-    readonly string initial;
+    readonly string? initial;
     /// <summary>
     /// A null start address makes the page open the saved home page once the browser is ready.
     /// </summary>
-    public BrowserPage(string u) { InitializeComponent(); initial=u; Loaded += LoadedPage; }
+    public BrowserPage(string? u = null) { InitializeComponent(); initial=u; Loaded += LoadedPage; }
     async void LoadedPage(object s, RoutedEventArgs e) {
         try {
             // Browser profile data lives under the user's local application data, so cookies and

@@ -1,0 +1,26 @@
+using System.Runtime.CompilerServices;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RenraLio.Tests;
+
+/// <summary>
+/// Points the user folders at a fresh temporary folder before the program's singletons are first
+/// used, so no test writes into the real profile. On Linux, local application data comes from
+/// XDG_DATA_HOME and the user profile from HOME.
+/// </summary>
+static class TestSetup
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "renralio-tests-" + Guid.NewGuid().ToString("N"));
+    public static string DataDir => Path.Combine(Root, "data", "RenraLio");
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "data"));
+        Directory.CreateDirectory(Path.Combine(Root, "home"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
+    }
+}

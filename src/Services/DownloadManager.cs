@@ -70,6 +70,8 @@ public sealed class DownloadManager
                 // gives 2,000,000 bytes per second.
                 if (now - lastMs >= 500) { item.SpeedBytesPerSecond = (total - last) / ((now - lastMs)/1000.0); last = total; lastMs = now; }
             }
+            // Closed before verifying, so the verifier reads the whole file and can open it.
+            await dst.DisposeAsync();
             item.Progress = 100; item.State = DownloadState.Completed; item.Status = "Completed — verifying..."; item.SpeedBytesPerSecond = 0;
             await VerifyCompletedAsync(item);
             SaveHistory(item);

@@ -23,4 +23,16 @@ static class TestSetup
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
     }
+
+    public static byte[] Fixture(string name) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Fixtures", name));
+
+    /// <summary>
+    /// Points the download folder setting at a new empty folder and returns it.
+    /// </summary>
+    public static string NewDownloadFolder()
+    {
+        var folder = Path.Combine(Root, "downloads", Guid.NewGuid().ToString("N"));
+        Services.AppDataService.Instance.Settings.DownloadFolder = folder;
+        return folder;
+    }
 }

@@ -24,6 +24,12 @@ static class TestSetup
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
     }
 
+    /// <summary>
+    /// Makes a new instance through the private constructor, which runs the real load code as a
+    /// fresh start of the program does.
+    /// </summary>
+    public static T Fresh<T>() => (T)Activator.CreateInstance(typeof(T), nonPublic: true)!;
+
     public static byte[] Fixture(string name) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Fixtures", name));
 
     /// <summary>

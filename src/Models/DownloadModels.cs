@@ -33,11 +33,7 @@ public string AppIconPath { get; set; } = "";
 
 public sealed class DownloadItem:INotifyPropertyChanged{
 private string _status="Queued",_verificationStatus="",_verificationDetails="";
-/// <summary>
-/// State raises no change event, so a binding to it updates only when another property's event
-/// fires.
-/// </summary>
-private double _progress;private long _bytes;private long? _total,_verifiedFileSize;private double _speed;private string _sha256="",_packageName="",_versionName="",_versionCode="",_minSdk="",_targetSdk="",_appLabel="",_appIconPath="";public Guid Id{get;set;}=Guid.NewGuid();public string Url{get;set;}="";public string FileName{get;set;}="";public string FilePath{get;set;}="";public DateTime Started{get;set;}=DateTime.Now;public DownloadState State{get;set;}
+private DownloadState _state;private double _progress;private long _bytes;private long? _total,_verifiedFileSize;private double _speed;private string _sha256="",_packageName="",_versionName="",_versionCode="",_minSdk="",_targetSdk="",_appLabel="",_appIconPath="";public Guid Id{get;set;}=Guid.NewGuid();public string Url{get;set;}="";public string FileName{get;set;}="";public string FilePath{get;set;}="";public DateTime Started{get;set;}=DateTime.Now;public DownloadState State{get=>_state;set{_state=value;On();}}
 public string Status { get => _status; set { _status = value; On(); } }
 public string VerificationStatus { get => _verificationStatus; set { _verificationStatus = value; On(); } }
 public string VerificationDetails { get => _verificationDetails; set { _verificationDetails = value; On(); } }

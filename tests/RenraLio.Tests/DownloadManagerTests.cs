@@ -74,11 +74,14 @@ public class DownloadManagerTests
         for (int i = 0; i < 500 && item.BytesReceived == 0; i++) await Task.Delay(20);
         Assert.Equal(DownloadState.Downloading, item.State);
         Assert.True(File.Exists(item.FilePath));
+        var raised = new List<string?>();
+        item.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         DownloadManager.Instance.Cancel(item);
         await task;
 
         Assert.Equal(DownloadState.Cancelled, item.State);
         Assert.Equal("Cancelled", item.Status);
+        Assert.Contains(nameof(DownloadItem.State), raised);
         Assert.False(File.Exists(item.FilePath));
         Assert.Empty(Directory.GetFiles(folder));
         Assert.Contains(AppDataService.Instance.DownloadHistory, h => h.Id == item.Id && h.State == DownloadState.Cancelled);

@@ -17,6 +17,7 @@ static class TestSetup
     [ModuleInitializer]
     internal static void Init()
     {
+        if (OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("The tests run on Linux only: on Windows they would read and write the real user profile.");
         Directory.CreateDirectory(Path.Combine(Root, "data"));
         Directory.CreateDirectory(Path.Combine(Root, "home"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));

@@ -10,10 +10,11 @@ namespace RenraLio.Pages;
 public partial class DownloadsPage : Page
 {
     /// <summary>
-    /// The grid shows the shared download list directly; any add or remove reapplies the current
-    /// filters.
+    /// The grid shows the shared download list directly; while the page is shown, any add or remove
+    /// reapplies the current filters, and showing it again catches up on what it missed.
     /// </summary>
-    public DownloadsPage(){InitializeComponent();Grid.ItemsSource=DownloadManager.Instance.Items;DownloadManager.Instance.Items.CollectionChanged+=(_,_)=>RefreshFilter();}
+    public DownloadsPage(){InitializeComponent();Grid.ItemsSource=DownloadManager.Instance.Items;Loaded+=(_,_)=>{DownloadManager.Instance.Items.CollectionChanged+=ItemsChanged;RefreshFilter();};Unloaded+=(_,_)=>DownloadManager.Instance.Items.CollectionChanged-=ItemsChanged;}
+    void ItemsChanged(object? s,System.Collections.Specialized.NotifyCollectionChangedEventArgs e)=>RefreshFilter();
     DownloadItem?Sel=>Grid.SelectedItem as DownloadItem;
     private void FilterBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {

@@ -10,8 +10,8 @@ public partial class SettingsPage:System.Windows.Controls.Page{public SettingsPa
 /// </summary>
 void Browse_Click(object s,RoutedEventArgs e){var d=new OpenFolderDialog{Title="Choose download folder",InitialDirectory=Folder.Text};if(d.ShowDialog()==true)Folder.Text=d.FolderName;}
 /// <summary>
-/// The folder is created before saving, so an invalid path throws here and the settings are left
-/// unsaved.
+/// The folder is created before the settings change, so an invalid path throws here and the settings
+/// are left unchanged and unsaved.
 /// </summary>
-void Save_Click(object s,RoutedEventArgs e){var x=AppDataService.Instance.Settings;x.DownloadFolder=Folder.Text.Trim();x.HomePage=Home.Text.Trim();x.OpenFolderWhenComplete=OpenFolder.IsChecked==true;Directory.CreateDirectory(x.DownloadFolder);AppDataService.Instance.SaveSettings();MessageBox.Show("Settings saved.");}
+void Save_Click(object s,RoutedEventArgs e){var x=AppDataService.Instance.Settings;var f=Folder.Text.Trim();Directory.CreateDirectory(f);x.DownloadFolder=f;x.HomePage=Home.Text.Trim();x.OpenFolderWhenComplete=OpenFolder.IsChecked==true;AppDataService.Instance.SaveSettings();MessageBox.Show("Settings saved.");}
 }

@@ -52,12 +52,14 @@ public sealed class DownloadManager
             item.Url = finalUrl;
             var name = Sanitize(ChooseFileName(suggested, resp, finalUrl));
             item.FileName = name;
-            item.FilePath = Unique(Path.Combine(folder, name));
+            var path = Unique(Path.Combine(folder, name));
             item.TotalBytes = resp.Content.Headers.ContentLength;
             item.Status = "Downloading";
             await using var src = await resp.Content.ReadAsStreamAsync(cts.Token);
-            // CreateNew never overwrites; Unique has already picked an unused name.
-            await using var dst = new FileStream(item.FilePath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 81920, true);
+            // CreateNew never overwrites; Unique has already picked an unused name. The path is kept
+            // only once this download has made the file, so a failed create deletes no other file.
+            await using var dst = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 81920, true);
+            item.FilePath = path;
             var buf = new byte[81920]; long total = 0; long last = 0; long lastMs = 0; var sw = Stopwatch.StartNew(); int n;
             while ((n = await src.ReadAsync(buf, cts.Token)) > 0)
             {
@@ -73,11 +75,9 @@ public sealed class DownloadManager
             // Closed before verifying, so the verifier reads the whole file and can open it.
             await dst.DisposeAsync();
             item.Progress = 100; item.State = DownloadState.Completed; item.Status = "Completed — verifying..."; item.SpeedBytesPerSecond = 0;
-            await VerifyCompletedAsync(item);
-            SaveHistory(item);
-            OpenFolderOnComplete(item);
+            await VerifyWebViewCompletedAsync(item);
         }
-        catch (OperationCanceledException) { item.State = DownloadState.Cancelled; item.Status = "Cancelled"; DeletePartial(item.FilePath); SaveHistory(item); }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested) { item.State = DownloadState.Cancelled; item.Status = "Cancelled"; DeletePartial(item.FilePath); SaveHistory(item); }
         catch (Exception ex) { item.State = DownloadState.Failed; item.Status = "Failed: " + ex.Message; DeletePartial(item.FilePath); SaveHistory(item); }
         finally { tokens.Remove(item.Id); }
         return item;
@@ -308,7 +308,8 @@ public sealed class DownloadManager
     }
 
     /// <summary>
-    /// Catches everything because it runs fire-and-forget from an event handler.
+    /// Catches everything, so a verification error leaves a completed download and its file as they
+    /// are; the browser path also runs it fire-and-forget from an event handler.
     /// </summary>
     private static async Task VerifyWebViewCompletedAsync(DownloadItem item)
     {
@@ -328,13 +329,15 @@ public sealed class DownloadManager
     }
 
     /// <summary>
-    /// Re-verifies only completed downloads whose file still exists.
+    /// Re-verifies only completed downloads whose file still exists; a verification error is shown
+    /// on the item, as after a download.
     /// </summary>
     public async Task VerifyAsync(DownloadItem item)
     {
         if (item.State != DownloadState.Completed || !File.Exists(item.FilePath)) return;
         item.Status = "Completed — verifying...";
-        await VerifyCompletedAsync(item);
+        try { await VerifyCompletedAsync(item); }
+        catch (Exception ex) { item.VerificationStatus = "Verification error"; item.VerificationDetails = ex.Message; item.Status = "Completed — verification error"; }
         SaveHistory(item);
     }
 

@@ -22,7 +22,8 @@ public class DownloadManagerTests
 
     /// <summary>
     /// Job 3: the served bytes land in the download folder, verify as a valid APK with its manifest
-    /// values, and are recorded; Content-Disposition names the file and a taken name gets " (1)".
+    /// values, and are recorded; Content-Disposition names the file and a taken name gets " (1)"; a
+    /// verifier that throws leaves the download completed with its file.
     /// </summary>
     [Fact]
     public async Task StartAsyncSavesVerifiesReadsMetadataAndRecords()
@@ -51,6 +52,16 @@ public class DownloadManagerTests
         Assert.Equal(Path.Combine(folder, "named.apk"), first.FilePath);
         Assert.Equal(Path.Combine(folder, "named (1).apk"), second.FilePath);
         Assert.Equal(Apk, File.ReadAllBytes(second.FilePath));
+
+        // Another program holding the finished file makes the verifier throw.
+        FileStream? other = null;
+        var pending = DownloadManager.Instance.StartAsync(server.Url + "files/notes.apk");
+        var held = DownloadManager.Instance.Items[0];
+        held.PropertyChanged += (_, _) => { if (held.Status == "Completed — verifying...") other ??= new FileStream(held.FilePath, FileMode.Open, FileAccess.Read, FileShare.None); };
+        await pending;
+        other?.Dispose();
+        Assert.Equal((DownloadState.Completed, "Completed — verification error"), (held.State, held.Status));
+        Assert.Equal(Apk, File.ReadAllBytes(held.FilePath));
     }
 
     /// <summary>
@@ -115,7 +126,7 @@ public class DownloadManagerTests
 
     /// <summary>
     /// Job 8: a completed item whose file became an HTML page is reverified and its record
-    /// updated; a missing file or an unfinished item is left as it was.
+    /// updated, a verifier error is shown on it; a missing file or an unfinished item is left as it was.
     /// </summary>
     [Fact]
     public async Task VerifyAsyncReverifiesOnlyCompletedItemsWithAFile()
@@ -130,6 +141,10 @@ public class DownloadManagerTests
         Assert.Equal("INVALID — HTML/error page", item.VerificationStatus);
         Assert.Equal("Completed — verification warning", item.Status);
         Assert.Contains(AppDataService.Instance.DownloadHistory, h => h.Id == item.Id && h.VerificationStatus == item.VerificationStatus);
+
+        // Another program holding the file makes the verifier throw; the error is shown, not thrown.
+        using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None)) await DownloadManager.Instance.VerifyAsync(item);
+        Assert.Equal(("Verification error", "Completed — verification error"), (item.VerificationStatus, item.Status));
 
         var gone = new DownloadItem { FilePath = Path.Combine(folder, "gone.apk"), State = DownloadState.Completed, Status = "Completed — APK verified", VerificationStatus = "VALID APK" };
         var failed = new DownloadItem { FilePath = path, State = DownloadState.Failed, Status = "Failed: timeout" };

@@ -126,7 +126,8 @@ public class DownloadManagerTests
 
     /// <summary>
     /// Job 8: a completed item whose file became an HTML page is reverified and its record
-    /// updated, a verifier error is shown on it; a missing file or an unfinished item is left as it was.
+    /// updated, a verifier error is shown on it; a missing file or an unfinished item is left as it
+    /// was.
     /// </summary>
     [Fact]
     public async Task VerifyAsyncReverifiesOnlyCompletedItemsWithAFile()

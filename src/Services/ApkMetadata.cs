@@ -79,13 +79,12 @@ public static class ApkMetadataService
     /// </summary>
     static string ExtractBestIcon(ZipArchive zip, string sha)
     {
-        var candidates = zip.Entries
+        var best = zip.Entries
             .Where(e => e.FullName.StartsWith("res/", StringComparison.OrdinalIgnoreCase)
                      && e.FullName.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
             .Select(e => new
             {
-                E = e,
-                Name = e.FullName.ToLowerInvariant(),
+                Entry = e,
                 Score = (e.FullName.Contains("mipmap", StringComparison.OrdinalIgnoreCase) ? 1000 : 0) +
                         (e.FullName.Contains("launcher", StringComparison.OrdinalIgnoreCase) ? 800 : 0) +
                         (e.FullName.Contains("icon", StringComparison.OrdinalIgnoreCase) ? 500 : 0) +
@@ -94,14 +93,14 @@ public static class ApkMetadataService
             .OrderByDescending(x => x.Score)
             .FirstOrDefault();
 
-        if (candidates == null) return "";
+        if (best == null) return "";
 
         var iconsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WELMERIA Downloader", "icons");
         Directory.CreateDirectory(iconsDir);
         // Naming by digest means the same package overwrites its earlier icon. Without a digest,
         // every call writes a new file.
         var outPath = Path.Combine(iconsDir, (string.IsNullOrWhiteSpace(sha) ? Guid.NewGuid().ToString("N") : sha) + ".png");
-        using (var input = candidates.E.Open())
+        using (var input = best.Entry.Open())
         using (var output = File.Create(outPath))
         {
             input.CopyTo(output);

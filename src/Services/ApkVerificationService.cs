@@ -65,7 +65,7 @@ public static class ApkVerificationService
         {
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             // Reads at most 8192 bytes; a 300-byte file gives a 300-byte buffer.
-            var buffer = new byte[Math.Min(8192, (int)Math.Min(fs.Length, 8192))];
+            var buffer = new byte[(int)Math.Min(fs.Length, 8192)];
             var read = fs.Read(buffer, 0, buffer.Length);
             if (read == 0) return "The downloaded file is empty.";
             // A leading ZIP signature (local header, end of central directory or spanned marker)

@@ -75,7 +75,7 @@ public sealed class DownloadManager
             // Closed before verifying, so the verifier reads the whole file and can open it.
             await dst.DisposeAsync();
             item.Progress = 100; item.State = DownloadState.Completed; item.Status = "Completed — verifying..."; item.SpeedBytesPerSecond = 0;
-            await VerifyWebViewCompletedAsync(item);
+            await VerifyAndRecordCompletedAsync(item);
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested) { item.State = DownloadState.Cancelled; item.Status = "Cancelled"; DeletePartial(item.FilePath); SaveHistory(item); }
         catch (Exception ex) { item.State = DownloadState.Failed; item.Status = "Failed: " + ex.Message; DeletePartial(item.FilePath); SaveHistory(item); }
@@ -135,7 +135,7 @@ public sealed class DownloadManager
                     webViewOperations.Remove(item.Id);
                     // Verification runs without being awaited so the event handler returns
                     // immediately.
-                    _ = VerifyWebViewCompletedAsync(item);
+                    _ = VerifyAndRecordCompletedAsync(item);
                     break;
                 case CoreWebView2DownloadState.Interrupted:
                     item.SpeedBytesPerSecond = 0;
@@ -311,7 +311,7 @@ public sealed class DownloadManager
     /// Catches everything, so a verification error leaves a completed download and its file as they
     /// are; the browser path also runs it fire-and-forget from an event handler.
     /// </summary>
-    private static async Task VerifyWebViewCompletedAsync(DownloadItem item)
+    private static async Task VerifyAndRecordCompletedAsync(DownloadItem item)
     {
         try
         {
